@@ -12,7 +12,7 @@ namespace COMServer
 {
     public partial class Form1 : Form
     {
-        private NamedPipeServerStream PipeServer = new NamedPipeServerStream("JavaComConnection", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+        private NamedPipeServerStream PipeServer = new NamedPipeServerStream("JavaComConnection", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         private StreamWriter sw;
         private StreamReader sr;
         private Collection<SerialPort> SerialPorts = new Collection<SerialPort>();
@@ -43,7 +43,7 @@ namespace COMServer
                     try{
                         // The replacement pipe is not connected, and sw and sr still wrap the old
                         // stream, so later writes keep failing.
-                        this.PipeServer = new NamedPipeServerStream("JavaComConnection", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                        this.PipeServer = new NamedPipeServerStream("JavaComConnection", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     }
                     catch{
                         Form1_FormClosing(null, null);

@@ -34,10 +34,10 @@ namespace COMServer
             // keeps its trailing "\r", which is why the end marker includes it.
             if (data.StartsWith("JAVA:") && data.EndsWith(":EAVA\r")){
                 try{
-                    Console.WriteLine("Piping : " + data.Split(':')[1] + " from " + name);
-                    // Only the text between the first and second colons is forwarded, so a payload
-                    // containing ':' is cut short. "JAVA:42:EAVA\r" on COM3 becomes "[COM3]:42".
-                    this.sw.WriteLine("[" + name + "]:" + data.Split(':')[1]);
+                    Console.WriteLine("Piping : " + data.Substring(5, data.Length - 11) + " from " + name);
+                    // All the text between "JAVA:" and ":EAVA\r" is forwarded, colons included.
+                    // "JAVA:12:30:EAVA\r" on COM3 becomes "[COM3]:12:30".
+                    this.sw.WriteLine("[" + name + "]:" + data.Substring(5, data.Length - 11));
                 }
                 catch{
                     try{
@@ -83,9 +83,9 @@ namespace COMServer
                         }
                         if (line.StartsWith("[COM"))
                         {
-                            Console.WriteLine("Sending : " + line.Split(':')[1] + " to " + line.Split(':')[0].Trim('[',']'));
+                            Console.WriteLine("Sending : " + line.Split(new[] { ':' }, 2)[1] + " to " + line.Split(':')[0].Trim('[',']'));
                             String port = line.Split(':')[0].Trim('[', ']');
-                            String info = line.Split(':')[1];
+                            String info = line.Split(new[] { ':' }, 2)[1];
                             SerialPort[] ports = SerialPorts.Where(spo => spo.PortName == port).ToArray();
                             // A line naming an unknown port is dropped without error.
                             if (ports.Length == 1)

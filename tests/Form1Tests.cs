@@ -11,6 +11,9 @@ namespace COMServer.Tests
         [Fact]
         public void Form1_ClosesWhenClientGoes()
         {
+            // Under Mono the pipe is this socket; a Form1 of SerialFixture may still listen on it,
+            // so the client would find that one before the child has bound its own.
+            File.Delete("/tmp/CoreFxPipe_JavaComConnection");
             Process server = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Form1).Assembly.Location + "\"")
             {
                 UseShellExecute = false,

@@ -41,8 +41,8 @@ namespace COMServer
                 }
                 catch{
                     try{
-                        // The replacement pipe is not connected, and sw and sr still wrap the old
-                        // stream, so later writes keep failing.
+                        // The old pipe still holds the one allowed instance, so this throws and
+                        // the program shuts down, as when the client goes.
                         this.PipeServer = new NamedPipeServerStream("JavaComConnection", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     }
                     catch{
@@ -65,8 +65,15 @@ namespace COMServer
             {
                 SerialPort sp = new SerialPort(comport, 9600);
                 sp.DataReceived += this.Sp_DataReceived;
-                sp.Open();
-                SerialPorts.Add(sp);
+                // A port that cannot be opened, such as one held by another program, is skipped.
+                try
+                {
+                    sp.Open();
+                    SerialPorts.Add(sp);
+                }
+                catch
+                {
+                }
             }
             t = new Thread(new ThreadStart(() =>
             {

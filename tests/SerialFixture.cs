@@ -41,7 +41,16 @@ namespace COMServer.Tests
             ((Collection<SerialPort>)typeof(Form1).GetField("SerialPorts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.Form)).Add(this.Port);
             client = new NamedPipeClientStream(".", "JavaComConnection", PipeDirection.InOut);
             Task connecting = Task.Run(() => client.Connect(10000));
-            this.Call("Form1_Load", this.Form, EventArgs.Empty);
+            // A listed port that cannot be opened: Form1_Load must pass over it and still start.
+            File.WriteAllText("/dev/ttyS99", "");
+            try
+            {
+                this.Call("Form1_Load", this.Form, EventArgs.Empty);
+            }
+            finally
+            {
+                File.Delete("/dev/ttyS99");
+            }
             connecting.Wait();
             this.FromPipe = new StreamReader(client);
             this.ToPipe = new StreamWriter(client) { AutoFlush = true };
